@@ -101,7 +101,7 @@ namespace NavisworksHost
     {
         private readonly Label _state = new Label { Dock = DockStyle.Fill, Padding = new Padding(10) };
         private readonly FlowLayoutPanel _addIns = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 40 };
-        private readonly ToolTip _toolTips = new ToolTip();
+        private readonly ToolTip _toolTips = new ToolTip { ShowAlways = true };
         private readonly Document _doc;
 
         public HostForm(Document doc, Assembly addIn)
