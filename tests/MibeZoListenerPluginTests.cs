@@ -63,6 +63,8 @@ namespace VELLERIX.Tests
         private const string Clash2InGroup = "b2c3d4e5-2222-4b6c-9d0e-1f2a3b4c5d6e";
         private const string Clash3 = "c3d4e5f6-3333-4c7d-8e1f-2a3b4c5d6e7f";
         private const string Ping = "{\"command\":\"ping\"}";
+        private static readonly string LogFile = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MibeZo", "mibezo_debug.log");
         private readonly HostFixture _host;
 
         public MibeZoListenerPluginTests(HostFixture host) { _host = host; }
@@ -78,7 +80,6 @@ namespace VELLERIX.Tests
         [Fact]
         public void The_button_stops_and_starts_the_listener_and_says_so_and_a_failed_start_shows_the_error()
         {
-            var logFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MibeZo", "mibezo_debug.log");
             _host.MessageBoxes.Clear();
             _host.ClickListenerButton();
             Assert.ThrowsAny<Exception>(() => Mibezo.Post(Ping));
@@ -94,7 +95,7 @@ namespace VELLERIX.Tests
             Assert.Collection(_host.MessageBoxes,
                 stopped => Assert.Equal("MibeZo HTTP Listener stopped.", stopped),
                 failed => Assert.StartsWith("Unexpected error:", failed),
-                started => Assert.Contains($"Endpoint: http://localhost:5050/mibezo/\n\nLog file: {logFile}", started));
+                started => Assert.Contains($"Endpoint: http://localhost:5050/mibezo/\n\nLog file: {LogFile}", started));
         }
 
         [Fact]
@@ -164,8 +165,7 @@ namespace VELLERIX.Tests
         public void Every_step_is_written_to_the_debug_log()
         {
             Mibezo.Post("{\"command\":\"select\",\"elementIds\":[\"420101\"]}");
-            var log = File.ReadAllText(Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MibeZo", "mibezo_debug.log"));
+            var log = File.ReadAllText(LogFile);
             Assert.Contains("Received: {\"command\":\"select\",\"elementIds\":[\"420101\"]}", log);
             Assert.Contains("ExecuteSelect: 1 elements", log);
             Assert.Contains("Selected 1 items in", log);
