@@ -111,13 +111,16 @@ namespace Autodesk.Navisworks.Api
         private Viewpoint _value = new Viewpoint();
         public event EventHandler Changed;
 
-        public Viewpoint CreateCopy() => new Viewpoint { Position = _value.Position, FocalDistance = _value.FocalDistance };
+        public Viewpoint CreateCopy() => Copy(_value);
 
         public void CopyFrom(Viewpoint viewpoint)
         {
-            _value = new Viewpoint { Position = viewpoint.Position, FocalDistance = viewpoint.FocalDistance };
+            _value = Copy(viewpoint);
             Changed?.Invoke(this, EventArgs.Empty);
         }
+
+        private static Viewpoint Copy(Viewpoint viewpoint) =>
+            new Viewpoint { Position = viewpoint.Position, FocalDistance = viewpoint.FocalDistance };
     }
 
     public class SavedItem
