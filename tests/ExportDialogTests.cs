@@ -34,8 +34,17 @@ namespace VELLERIX.Tests
         }
 
         [Fact]
-        public void ProjectSelectionDialog_describes_the_chosen_project_and_Select_hands_it_back()
+        public void ProjectSelectionDialog_describes_the_chosen_project_and_Select_hands_it_back_or_warns_when_there_is_none()
         {
+            var warnings = Ui.CloseMessageBoxes();
+            using (var empty = new ProjectSelectionDialog(new List<ProjectSelectionDialog.ProjectInfo>()))
+            {
+                empty.Show();
+                Ui.Field<Button>(empty, "_btnOk").PerformClick();
+                Assert.Equal(new[] { "Please select a project." }, warnings);
+                Assert.Equal(DialogResult.None, empty.DialogResult);
+            }
+
             var projects = new List<ProjectSelectionDialog.ProjectInfo>
             {
                 new ProjectSelectionDialog.ProjectInfo { Id = "P-104", Name = "Hospital Wing B", Description = "Levels 1 to 4" },

@@ -71,10 +71,12 @@ namespace VELLERIX.Tests
 
         private string[] Selected() => _host.Doc.CurrentSelection.SelectedItems.Select(i => i.DisplayName).ToArray();
 
-        private void AssertCamera(double x, double y, double z, double focalDistance)
+        private void AssertCamera(double x, double y, double z, double focalDistance, double dx, double dy, double dz)
         {
             var camera = _host.Doc.CurrentViewpoint.CreateCopy();
-            Assert.Equal(new[] { x, y, z, focalDistance }, new[] { camera.Position.X, camera.Position.Y, camera.Position.Z, camera.FocalDistance });
+            Assert.Equal(new[] { x, y, z, focalDistance, dx, dy, dz },
+                new[] { camera.Position.X, camera.Position.Y, camera.Position.Z, camera.FocalDistance, camera.Direction.X, camera.Direction.Y, camera.Direction.Z }
+                    .Select(v => Math.Round(v, 3)));
         }
 
         [Fact]
@@ -103,16 +105,16 @@ namespace VELLERIX.Tests
         {
             Mibezo.Post($"{{\"command\":\"flyto\",\"payload\":{{\"clashGuid\":\"{Clash1}\",\"viewpoint\":{{\"eye\":[1,2,3],\"target\":[4,6,3]}}}}}}");
             Assert.Equal(new[] { "Basic Wall [316501]", "Rectangular Duct [420101]" }, Selected());
-            AssertCamera(1, 2, 3, 5);
+            AssertCamera(1, 2, 3, 5, 0.6, 0.8, 0);
 
-            // In a result group, without a viewpoint: zoom to the centre (30, 5, 3), distance -0.2 raised to 3.
+            // In a result group, without a viewpoint: look at the centre (30, 5, 3) from an offset, distance -0.2 raised to 3.
             Mibezo.Post($"{{\"command\":\"flyto\",\"clashGuid\":\"{Clash2InGroup.ToUpperInvariant()}\"}}");
             Assert.Equal(new[] { "Basic Wall [316502]", "Rectangular Duct [420102]" }, Selected());
-            AssertCamera(36, 11, 7.5, 9);
+            AssertCamera(36, 11, 7.5, 9, -0.625, -0.625, -0.469);
 
             Mibezo.Post("{\"command\":\"flyto\",\"clashGuid\":\"00000000-0000-0000-0000-000000000000\"}");
             Assert.Equal(new[] { "Basic Wall [316502]", "Rectangular Duct [420102]" }, Selected());
-            AssertCamera(36, 11, 7.5, 9);
+            AssertCamera(36, 11, 7.5, 9, -0.625, -0.625, -0.469);
         }
 
         [Fact]
@@ -130,11 +132,11 @@ namespace VELLERIX.Tests
         {
             Mibezo.Post($"{{\"command\":\"viewgroup\",\"payload\":{{\"clashGuids\":[\"{Clash2InGroup}\",\"{Clash3}\"],\"elementIds\":[\"316501\"],\"viewpoint\":{{\"eye\":[0,0,10],\"target\":[0,0,0]}}}}}}");
             Assert.Equal(new[] { "Basic Wall [316502]", "Rectangular Duct [420102]", "Concrete Column [316503]", "Pipe [420201]" }, Selected());
-            AssertCamera(0, 0, 10, 10);
+            AssertCamera(0, 0, 10, 10, 0, 0, -1);
 
             Mibezo.Post("{\"command\":\"viewgroup\",\"elementIds\":[\"420201\",\"MEP-ROOT\"]}");
             Assert.Equal(new[] { "MEP.nwc", "Pipe [420201]" }, Selected());
-            AssertCamera(0, 0, 10, 10);
+            AssertCamera(0, 0, 10, 10, 0, 0, -1);
         }
 
         [Fact]

@@ -32,24 +32,28 @@ namespace VELLERIX.Tests
 
     internal static class Ui
     {
+        [ThreadStatic] private static List<string> _texts;
+
         /// <summary>
         /// Closes each message box that opens on the calling thread (MessageBox.Show is modal under
-        /// Mono) and returns the list its texts are added to.
+        /// Mono) and returns a new list that their texts are added to from now on.
         /// </summary>
         public static List<string> CloseMessageBoxes()
         {
-            var texts = new List<string>();
-            var timer = new Timer { Interval = 50 };
-            timer.Tick += (s, e) =>
+            if (_texts == null)
             {
-                foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm" && f.Visible).ToList())
+                var timer = new Timer { Interval = 50 };
+                timer.Tick += (s, e) =>
                 {
-                    texts.Add(Field<string>(box, "msgbox_text"));
-                    box.Close();
-                }
-            };
-            timer.Start();
-            return texts;
+                    foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm" && f.Visible).ToList())
+                    {
+                        _texts.Add(Field<string>(box, "msgbox_text"));
+                        box.Close();
+                    }
+                };
+                timer.Start();
+            }
+            return _texts = new List<string>();
         }
 
         public static T Field<T>(object owner, string name) =>

@@ -117,6 +117,7 @@ namespace VELLERIX.Export
                 {
                     MessageBox.Show("Please select a project.", "Selection Required", 
                         MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    DialogResult = DialogResult.None;
                 }
             };
 

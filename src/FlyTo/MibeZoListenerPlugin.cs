@@ -68,6 +68,21 @@ namespace VELLERIX.FlyTo
         {
             try
             {
+                // Initialize log file - clear old logs
+                try
+                {
+                    // This rewrites the log with a fresh header. Any failure is ignored so that
+                    // logging can never stop the listener from starting.
+                    System.IO.File.WriteAllText(_logFilePath,
+                        $"=== MibeZo Log Started {DateTime.Now} ==={Environment.NewLine}");
+                }
+                catch { }
+
+                // A listener and form left by a failed start are released before new ones are made.
+                if (_listener != null) _listener.CommandReceived -= OnCommandReceived;
+                _listener?.Dispose();
+                _marshalForm?.Dispose();
+
                 // Create a hidden form for UI thread marshaling
                 // This is required because Navisworks COM API must be called from the main UI thread
                 _marshalForm = new Form
@@ -90,16 +105,6 @@ namespace VELLERIX.FlyTo
                 // handler.
                 _listener.CommandReceived += OnCommandReceived;
                 _listener.Start();
-
-                // Initialize log file - clear old logs
-                try
-                {
-                    // This rewrites the log with a fresh header. Any failure is ignored so that
-                    // logging can never stop the listener from starting.
-                    System.IO.File.WriteAllText(_logFilePath,
-                        $"=== MibeZo Log Started {DateTime.Now} ==={Environment.NewLine}");
-                }
-                catch { }
 
                 LogMessage("Listener started on http://localhost:5050/mibezo/");
                 LogMessage($"Log file: {_logFilePath}");
@@ -678,8 +683,8 @@ namespace VELLERIX.FlyTo
             try
             {
                 // The current viewpoint is edited on a copy and written back with CopyFrom, so
-                // only Position and FocalDistance change. The remaining camera settings carry over
-                // from the current view.
+                // only Position, the view direction and FocalDistance change. The remaining camera
+                // settings carry over from the current view.
                 var viewpoint = doc.CurrentViewpoint.CreateCopy();
 
                 // Arrays shorter than three values are ignored, and values beyond the third are
@@ -700,10 +705,11 @@ namespace VELLERIX.FlyTo
                     // For example, eye (0,0,0) and target (3,4,0) give a distance of 5.
                     double distance = Math.Sqrt(dx * dx + dy * dy + dz * dz);
 
-                    // When eye and target coincide, the previous focal distance is kept instead of
-                    // being set to about zero.
+                    // When eye and target coincide, the previous direction and focal distance are
+                    // kept instead of being set to about zero.
                     if (distance > 0.001)
                     {
+                        viewpoint.PointAt(target);
                         viewpoint.FocalDistance = distance;
                     }
                 }
@@ -724,7 +730,8 @@ namespace VELLERIX.FlyTo
                 var center = clash.Center;
                 // The clash distance is raised to at least 3.0, so touching or penetrating clashes
                 // still get a usable offset. For example, a distance of 0.5 becomes 3, which puts
-                // the camera at centre + (6, 6, 4.5) with a focal distance of 9.
+                // the camera at centre + (6, 6, 4.5), looking at the centre, with a focal distance
+                // of 9.
                 double distance = Math.Max(clash.Distance, 3.0);
 
                 var viewpoint = doc.CurrentViewpoint.CreateCopy();
@@ -733,6 +740,7 @@ namespace VELLERIX.FlyTo
                     center.Y + distance * 2,
                     center.Z + distance * 1.5
                 );
+                viewpoint.PointAt(center);
                 viewpoint.FocalDistance = distance * 3;
 
                 doc.CurrentViewpoint.CopyFrom(viewpoint);

@@ -68,6 +68,7 @@ namespace VELLERIX.Listener
             catch (HttpListenerException ex) when (ex.ErrorCode == 5)
             {
                 _logger($"Access denied. Run as admin or use: netsh http add urlacl url={_prefix} user=Everyone");
+                _listener?.Close();
                 throw new InvalidOperationException(
                     $"Cannot start HTTP listener. Either run Navisworks as Administrator, or run this command in an admin terminal:\n\n" +
                     $"netsh http add urlacl url={_prefix} user=Everyone", ex);
@@ -75,11 +76,13 @@ namespace VELLERIX.Listener
             catch (HttpListenerException ex) when (ex.ErrorCode == 183)
             {
                 _logger($"Port already in use");
+                _listener?.Close();
                 throw new InvalidOperationException($"Port 5050 is already in use. Another instance may be running.", ex);
             }
             catch (Exception ex)
             {
                 _logger($"Failed to start: {ex.Message}");
+                _listener?.Close();
                 _isRunning = false;
                 throw;
             }

@@ -103,6 +103,15 @@ namespace Autodesk.Navisworks.Api
     {
         public Point3D Position { get; set; } = new Point3D(0, 0, 0);
         public double FocalDistance { get; set; } = 1;
+        /// <summary>The unit vector the camera looks along; PointAt turns it toward a point.</summary>
+        public Point3D Direction { get; set; } = new Point3D(0, 0, -1);
+
+        public void PointAt(Point3D point)
+        {
+            double dx = point.X - Position.X, dy = point.Y - Position.Y, dz = point.Z - Position.Z;
+            double length = Math.Sqrt(dx * dx + dy * dy + dz * dz);
+            Direction = new Point3D(dx / length, dy / length, dz / length);
+        }
     }
 
     /// <summary>The document's camera: read as a copy, written back with CopyFrom, which raises Changed.</summary>
@@ -120,7 +129,7 @@ namespace Autodesk.Navisworks.Api
         }
 
         private static Viewpoint Copy(Viewpoint viewpoint) =>
-            new Viewpoint { Position = viewpoint.Position, FocalDistance = viewpoint.FocalDistance };
+            new Viewpoint { Position = viewpoint.Position, FocalDistance = viewpoint.FocalDistance, Direction = viewpoint.Direction };
     }
 
     public class SavedItem

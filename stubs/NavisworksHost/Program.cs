@@ -136,7 +136,7 @@ namespace NavisworksHost
         private string CameraText()
         {
             var camera = _doc.CurrentViewpoint.CreateCopy();
-            return $"position {camera.Position}, focal distance {camera.FocalDistance:0.###}";
+            return $"position {camera.Position}, looking along {camera.Direction}, focal distance {camera.FocalDistance:0.###}";
         }
 
         private void ShowState(string change)
