@@ -1,7 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using Autodesk.Navisworks.Api;
@@ -33,8 +33,8 @@ namespace VELLERIX.FlyTo
         private static Form _marshalForm;
 
         // Element ID cache - built once on first use, rebuilt if document changes
-        private static System.Collections.Generic.Dictionary<string, ModelItem> _elementIdCache =
-            new System.Collections.Generic.Dictionary<string, ModelItem>(StringComparer.OrdinalIgnoreCase);
+        private static Dictionary<string, ModelItem> _elementIdCache =
+            new Dictionary<string, ModelItem>(StringComparer.OrdinalIgnoreCase);
         private static string _cachedDocumentPath = null;
         private static readonly object _cacheLock = new object();
 
@@ -121,7 +121,7 @@ namespace VELLERIX.FlyTo
                     MessageBoxButtons.OK,
                     MessageBoxIcon.Information);
             }
-            catch (System.InvalidOperationException ex)
+            catch (InvalidOperationException ex)
             {
                 MessageBox.Show(
                     $"Failed to start listener:\n\n{ex.Message}",
@@ -348,7 +348,7 @@ namespace VELLERIX.FlyTo
             // empty.
             doc.CurrentSelection.Clear();
 
-            var sw = System.Diagnostics.Stopwatch.StartNew();
+            var sw = Stopwatch.StartNew();
             // This goes through the cached dictionary. The first call for a document pays for a
             // full model walk.
             var items = FindElementsByIds(doc, elementIds);
@@ -436,7 +436,7 @@ namespace VELLERIX.FlyTo
                 int testIdx = 0;
                 foreach (var item in tests)
                 {
-                    if (item is Autodesk.Navisworks.Api.Clash.ClashTest test)
+                    if (item is ClashTest test)
                     {
                         int resultCount = 0;
                         try { resultCount = test.Children.Count; } catch { }
@@ -587,7 +587,7 @@ namespace VELLERIX.FlyTo
             // This is a depth-first walk with an explicit stack, so nested ClashResultGroups of
             // any depth are searched without recursion. Popping reverses the push order, and the
             // first match found is returned.
-            var stack = new System.Collections.Generic.Stack<object>();
+            var stack = new Stack<object>();
             foreach (var child in test.Children)
                 stack.Push(child);
 
@@ -652,7 +652,7 @@ namespace VELLERIX.FlyTo
         private ClashResult FindClashInTest(ClashTest test, string targetGuid)
         {
             // Use stack for iterative traversal
-            var stack = new System.Collections.Generic.Stack<object>();
+            var stack = new Stack<object>();
             foreach (var child in test.Children)
                 stack.Push(child);
 
@@ -919,7 +919,7 @@ namespace VELLERIX.FlyTo
 
             // The set removes duplicate IDs and makes matching ignore case. Each ID is removed
             // once it matches, so only the first item carrying it is returned.
-            var elementIdSet = new System.Collections.Generic.HashSet<string>(elementIds, StringComparer.OrdinalIgnoreCase);
+            var elementIdSet = new HashSet<string>(elementIds, StringComparer.OrdinalIgnoreCase);
             var sw = Stopwatch.StartNew();
             int checked_count = 0;
             int found_count = 0;
