@@ -627,7 +627,7 @@ namespace VELLERIX.FlyTo
             return null;
         }
 
-        #region Clash Finding - Fast indexed collection search
+        #region Clash Finding - Walk of each test's results and groups
 
         private ClashResult FindClashByGuid(Document doc, string targetGuid)
         {
@@ -797,9 +797,9 @@ namespace VELLERIX.FlyTo
                 {
                     foreach (var p in c.Properties)
                     {
-                        var key = (p.DisplayName ?? "").Trim().ToLowerInvariant().Replace(" ", "");
-                        var key2 = (p.Name ?? "").Trim().ToLowerInvariant().Replace(" ", "");
-                        if (key == "elementid" || key2 == "elementid")
+                        var displayNameKey = (p.DisplayName ?? "").Trim().ToLowerInvariant().Replace(" ", "");
+                        var nameKey = (p.Name ?? "").Trim().ToLowerInvariant().Replace(" ", "");
+                        if (displayNameKey == "elementid" || nameKey == "elementid")
                         {
                             var val = p.Value?.ToDisplayString();
                             if (!string.IsNullOrWhiteSpace(val) && val.Trim() != "0")
