@@ -78,9 +78,8 @@ namespace VELLERIX.FlyTo
                 }
                 catch { }
 
-                // A listener and form left by a failed start are released before new ones are made.
-                if (_listener != null) _listener.CommandReceived -= OnCommandReceived;
-                _listener?.Dispose();
+                // A form left by a failed start is released before a new one is made. A listener
+                // that failed to start has already closed its HttpListener, so it needs nothing.
                 _marshalForm?.Dispose();
 
                 // Create a hidden form for UI thread marshaling
